@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace BrilaLix.renviNo.TroubleShooter
+namespace BrilaLix.renviNo.Troubleshooter
 {
     #region LoadManifest
 
@@ -51,6 +51,25 @@ namespace BrilaLix.renviNo.TroubleShooter
         public string LogFile { get; set; }
 
         public string RelativePath { get; set; }
+
+        public int Count { get; set; }
+    }
+
+    public class RegValue
+    {
+        public string Key { get; set; }
+
+        public string Name { get; set; }
+
+        public string Value { get; set; }
+
+        public bool ShouldExist { get; set; }
+
+        public bool ShouldMatch { get; set; }
+
+        public bool IsJson { get; set; }
+
+        public string JsonName { get; set; }
     }
 
     public class Detection
@@ -60,6 +79,8 @@ namespace BrilaLix.renviNo.TroubleShooter
         public Programming Programming { get; set; }
 
         public List<Log> Logs { get; set; }
+
+        public List<RegValue> RegValue { get; set; }
     }
 
     public class Solution
@@ -95,6 +116,12 @@ namespace BrilaLix.renviNo.TroubleShooter
         public string ExecutePath { get; set; }
 
         public string RelativePath { get; set; }
+
+        public string CloudUrl { get; set; }
+
+        public string Method { get; set; }
+
+        public string ReturnValue { get; set; }
     }
 
     public class Combination
@@ -133,9 +160,43 @@ namespace BrilaLix.renviNo.TroubleShooter
         public List<Version> Version { get; set; }
     }
 
-    public class TroubleShooterJson
+    public class TroubleshooterJson
     {
         public Versions Versions { get; set; }
+    }
+
+    #endregion
+
+    #region Registry records
+
+    public class LogsIssue
+    {
+        public string Value { get; set; }
+
+        public int LastReadLine { get; set; }
+    }
+
+    public class TroubleshooterLogsReadingJson
+    {
+        public List<LogsIssue> LogsIssues { get; set; }
+    }
+
+    public class RegIssue
+    {
+        public string Value { get; set; }
+
+        public string LastExecTime { get; set; }
+
+        public int NumAttempts { get; set; }
+    }
+
+    public class TroubleshooterExecutedJson
+    {
+        public int Time { get; set; }
+
+        public int Frequency { get; set; }
+
+        public List<RegIssue> RegIssues { get; set; }
     }
 
     #endregion

@@ -34,7 +34,7 @@ namespace BrilaLix.Tests
             return Process.Start(info);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(RegistryManager.Instance.BaseKeyPath, false);
             try { Directory.Delete(Dir, true); } catch (IOException) { }

@@ -736,7 +736,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                         sr.ReadLine();
                     }
                     string remainingLines = sr.ReadToEnd();
-                    int lineCount = string.IsNullOrEmpty(remainingLines) ? 0 : remainingLines.Split('\n').Count();
+                    int lineCount = string.IsNullOrEmpty(remainingLines) ? 0 : remainingLines.TrimEnd('\n').Split('\n').Count();
                     Logger.Info("Remaing lines: " + lineCount);
                     #endregion
                     int occurences = Regex.Matches(remainingLines, log.Value, RegexOptions.IgnoreCase).Count;
@@ -830,6 +830,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                 {
                                     SendMiscTSStatsASync("solved", issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
+                                    break;
                                 }
                             }
                             #endregion
@@ -844,6 +845,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                 {
                                     SendMiscTSStatsASync("solved", issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
+                                    break;
                                 }
                             }
                             #endregion
@@ -858,6 +860,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                 {
                                     SendMiscTSStatsASync("solved", issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
+                                    break;
                                 }
                             }
                             #endregion
@@ -872,6 +875,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                 {
                                     SendMiscTSStatsASync("solved", issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
+                                    break;
                                 }
                             }
                             #endregion
@@ -1035,7 +1039,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                             int diffMin = (int)diff.TotalMinutes;
                             if (diffMin <= tskObj.Time)
                             {
-                                if (rIssue.NumAttempts > tskObj.Frequency)
+                                if (rIssue.NumAttempts >= tskObj.Frequency)
                                 {
                                     Logger.Info("Problem detected again in {0} minutes before previous troubleshooting", diffMin);
                                     Logger.Info("Not troubleshooting");

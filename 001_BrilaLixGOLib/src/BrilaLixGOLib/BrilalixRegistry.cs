@@ -1,5 +1,6 @@
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.InstallerUtils;
+using HTTP = BrilaLix.renviNo.Common.HTTP;
 
 using CodeTitans.JSon;
 

@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using BrilaLix.renviNo.Locale;
 using BrilaLix.renviNo.InstallerUtils;
+using HTTP = BrilaLix.renviNo.Common.HTTP;
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.PreInstallChecker;
 using CodeTitans.JSon;
@@ -185,7 +186,7 @@ namespace BrilaLix.renviNo.Installer
 
             try
             {
-                return Process.GetProcessById(pbi.InheritedFromUniqueProcessId.ToInt32());
+                return Process.GetProcessById((int)pbi.InheritedFromUniqueProcessId);
             }
             catch (ArgumentException)
             {
@@ -230,6 +231,7 @@ namespace BrilaLix.renviNo.Installer
             sDpi = GetDeviceCaps(desktop, (int)DeviceCap.LOGPIXELSX);
             int LogicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
             int PhysicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);
+            graphics.ReleaseHdc(desktop);
             float ScreenScalingFactor = (float)LogicalScreenHeight / PhysicalScreenHeight;
             sDpi = (int)(sDpi * ScreenScalingFactor);
             sScaleMultiplier = (float)sDpi / 96.0f;

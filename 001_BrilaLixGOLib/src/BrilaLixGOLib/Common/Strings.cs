@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace BrilaLix.renviNo.Common
 {
     public static class Strings
@@ -8,5 +10,11 @@ namespace BrilaLix.renviNo.Common
         public const string IsGMVisible = "isGMVisible";
         public const string IsAppDisplayed = "isAppDisplayed";
         public const string SendFrontendReadyStats = "sendFrontendReadyStats";
+        /* paths on the product's cloud host */
+        public const string GetCountryUrl = "api/getcountryforip";
+        public const string UserInfoBackupFileName = "BrilaLixUserInfo.txt";
+
+        public static string BstAndroidDir { get { return Path.Combine(RegistryManager.Instance.DataDir, "Android"); } }
+        public static string ChannelsUrl { get { return RegistryManager.Instance.Host; } }
     }
 }

@@ -1,0 +1,155 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using BrilaLix.renviNo.Common;
+using BrilaLix.renviNo.Installer;
+using Microsoft.Win32;
+using Xunit;
+
+namespace BrilaLix.Tests
+{
+    /* The real wizard and its install worker, with the stand-in payload in a setup folder of the test's own */
+    public class InstallerTests
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        private static T Field<T>(InstallerUi ui, string name)
+        {
+            return (T)typeof(InstallerUi).GetField(name, Private).GetValue(ui);
+        }
+
+        private static void Call(InstallerUi ui, string name)
+        {
+            typeof(InstallerUi).GetMethod(name, Private).Invoke(ui, new object[] { null, null });
+        }
+
+        private static InstallerProperties Properties(Sandbox sandbox)
+        {
+            Directory.SetCurrentDirectory(Sandbox.BinDir);
+            Environment.SetEnvironmentVariable("TEMP", sandbox.Temp);
+            InstallerUi.sSetupDir = Path.Combine(sandbox.Dir, "setup");
+            TroubleshooterRun.Run("sh", Path.Combine(TroubleshooterRun.Stubs, "../payload/lay.sh") + " " + InstallerUi.sSetupDir);
+            return new InstallerProperties
+            {
+                InstallDir = Path.Combine(sandbox.Dir, "pf", "BrilaLix"), DataDir = Path.Combine(sandbox.Dir, "data", "Brilalix"),
+                LogFilePath = Path.Combine(sandbox.Temp, "installer.log"), InstallerExeName = "Installer"
+            };
+        }
+
+        /* Runs the install worker as the Install button does, then its completion on the form */
+        private static int Install(InstallerUi ui)
+        {
+            Call(ui, "BWInstallProductDoWork");
+            Call(ui, "BWInstallProductRunWorkerCompleted");
+            return Field<int>(ui, "result");
+        }
+
+        private static string Data(InstallerProperties properties, string name)
+        {
+            return File.ReadAllText(Path.Combine(properties.DataDir, name)).Trim();
+        }
+
+        [Fact]
+        public void WizardStepsThroughItsScreensAndRefusesAnUnwritableFolder()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                InstallerProperties properties = Properties(sandbox);
+                InstallerUi ui = new InstallerUi(properties);
+                Assert.True(Field<Panel>(ui, "mEulaPanel").Visible);
+                Field<Button>(ui, "mBtnTermsNext").PerformClick();
+                Assert.True(Field<Panel>(ui, "mInstallDirPanel").Visible);
+
+                typeof(InstallerUi).GetField("commonAppData", Private).SetValue(ui, Path.Combine(sandbox.Dir, "missing"));
+                Field<Button>(ui, "mBtnBrowseNext").PerformClick();
+                Assert.True(Field<Label>(ui, "mLblPermissionDenied").Visible);
+                Assert.True(Field<Panel>(ui, "mInstallDirPanel").Visible);
+
+                typeof(InstallerUi).GetField("commonAppData", Private).SetValue(ui, sandbox.Dir);
+                Field<Button>(ui, "mBtnBrowseNext").PerformClick();
+                Assert.True(Field<Panel>(ui, "mMarketPanel").Visible);
+                Call(ui, "AppCommChkClicked");
+                Assert.False(properties.AppComm);
+                Field<Button>(ui, "mBtnGoBack").PerformClick();
+                Assert.True(Field<Panel>(ui, "mInstallDirPanel").Visible);
+                ui.Dispose();
+            }
+        }
+
+        [Fact]
+        public void FreshInstallLaysThePayloadWritesTheSettingsAndShowsCompleted()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                InstallerProperties properties = Properties(sandbox);
+                InstallerUi ui = new InstallerUi(properties);
+                Assert.Equal(0, Install(ui));
+                Assert.True(Field<Panel>(ui, "mInstallCompletedPanel").Visible);
+                Assert.True(File.Exists(Path.Combine(properties.InstallDir, "HD-StartLauncher.exe")));
+                Assert.Equal("stand-in kernel.elf", Data(properties, "Android\\kernel.elf"));
+                Assert.Matches(" amd=[01] ", RegistryManager.Instance.BootParameters);
+                Assert.Equal(Path.Combine(properties.DataDir, "BrilalixGameManager"), RegistryManager.Instance.GMInstallDir);
+                Assert.Equal(properties.DataDir + "\\", RegistryManager.Instance.DataDir);
+                Assert.Equal(Path.Combine(properties.InstallDir, "HD-Agent.exe"),
+                    Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run", "BrilaLix Agent", null));
+                using (RegistryKey apk = Registry.ClassesRoot.OpenSubKey("Brilalix.Apk"))
+                    Assert.Equal("BrilaLix Android Package File", apk.GetValue(""));
+                ui.Dispose();
+            }
+        }
+
+        [Fact]
+        public void UpgradeBacksUpKeepsTheUsersDataAndRestoresTheUserInfo()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                InstallerProperties properties = Properties(sandbox);
+                Assert.Equal(0, Install(new InstallerUi(properties)));
+                File.WriteAllText(Path.Combine(properties.DataDir, "Android\\Data.vdi"), "user data");
+                File.WriteAllText(Path.Combine(properties.DataDir, "Android\\Root.vdi"), "old system");
+                File.WriteAllText(Path.Combine(sandbox.Temp, Strings.UserInfoBackupFileName), "RegisteredEmail user@mail.example\nToken t0k3n\n");
+
+                properties.IsUpgradeScenario = true;
+                properties.PrevVersionGameManagerDir = RegistryManager.Instance.GMInstallDir;
+                Assert.Equal(0, Install(new InstallerUi(properties)));
+                Assert.Equal("user data", Data(properties, "Android\\Data.vdi"));
+                Assert.Equal("stand-in Root.vdi", Data(properties, "Android\\Root.vdi"));
+                Assert.Equal("old system", File.ReadAllText(Path.Combine(properties.BackupDataDir, "Android\\Root.vdi")));
+                Assert.True(File.Exists(Path.Combine(properties.BackupInstallDir, "HD-StartLauncher.exe")));
+                Assert.Equal("user@mail.example", RegistryManager.Instance.RegisteredEmail);
+                Assert.Equal(1, RegistryManager.Instance.IsUpgraded);
+                Assert.False(File.Exists(Path.Combine(sandbox.Temp, Strings.UserInfoBackupFileName)));
+            }
+        }
+
+        [Fact]
+        public void FailedDeploymentRollsBackAndShowsTheErrorCodeAndLog()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                InstallerProperties properties = Properties(sandbox);
+                Assert.Equal(0, Install(new InstallerUi(properties)));
+                File.WriteAllText(Path.Combine(properties.DataDir, "Android\\Data.vdi"), "user data");
+                Directory.Delete(Path.Combine(InstallerUi.sSetupDir, "Data"), true);
+
+                properties.IsUpgradeScenario = true;
+                InstallerUi upgrade = new InstallerUi(properties);
+                Assert.Equal(-10, Install(upgrade));
+                Assert.True(Field<Panel>(upgrade, "mInstallFailedPanel").Visible);
+                Assert.Equal("Upgrade failed", Field<Label>(upgrade, "mInstallFailedTitle").Text);
+                Assert.Contains(properties.LogFilePath + "\nError Code:-10", Field<Label>(upgrade, "mInstallFailedMessage").Text);
+                Assert.Equal("user data", Data(properties, "Android\\Data.vdi"));
+                Assert.True(File.Exists(Path.Combine(properties.InstallDir, "HD-StartLauncher.exe")));
+                Assert.False(Directory.Exists(properties.BackupDataDir));
+
+                properties.IsUpgradeScenario = false;
+                Registry.LocalMachine.DeleteSubKeyTree(RegistryManager.Instance.BaseKeyPath);
+                Assert.Equal(-10, Install(new InstallerUi(properties)));
+                Assert.False(Directory.Exists(properties.DataDir));
+                Assert.False(Directory.Exists(properties.InstallDir));
+                Assert.Null(RegistryManager.Instance.Version);
+            }
+        }
+    }
+}

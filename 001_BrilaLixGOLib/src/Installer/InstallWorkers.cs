@@ -59,16 +59,24 @@ namespace BrilaLix.renviNo.Installer
         }
     }
 
-    /* Lays the product from the setup folder: Program into InstallDir, Data into DataDir */
-    public class DeployProduct
+    /* One step of the install worker, reporting its progress to it */
+    public abstract class InstallStep
     {
-        private readonly BackgroundWorker mWorker;
-        private readonly InstallerProperties mProperties;
+        protected readonly BackgroundWorker mWorker;
+        protected readonly InstallerProperties mProperties;
 
-        public DeployProduct(BackgroundWorker worker, InstallerProperties installerProperties)
+        protected InstallStep(BackgroundWorker worker, InstallerProperties installerProperties)
         {
             mWorker = worker;
             mProperties = installerProperties;
+        }
+    }
+
+    /* Lays the product from the setup folder: Program into InstallDir, Data into DataDir */
+    public class DeployProduct : InstallStep
+    {
+        public DeployProduct(BackgroundWorker worker, InstallerProperties installerProperties) : base(worker, installerProperties)
+        {
         }
 
         public int StartDeployment()
@@ -111,15 +119,10 @@ namespace BrilaLix.renviNo.Installer
     }
 
     /* Copies what is installed into the .old folders the worker names */
-    public class CreateBackup
+    public class CreateBackup : InstallStep
     {
-        private readonly BackgroundWorker mWorker;
-        private readonly InstallerProperties mProperties;
-
-        public CreateBackup(BackgroundWorker worker, InstallerProperties installerProperties)
+        public CreateBackup(BackgroundWorker worker, InstallerProperties installerProperties) : base(worker, installerProperties)
         {
-            mWorker = worker;
-            mProperties = installerProperties;
         }
 
         public int CreateProductBackUp()
@@ -141,15 +144,10 @@ namespace BrilaLix.renviNo.Installer
         }
     }
 
-    public class RollBack
+    public class RollBack : InstallStep
     {
-        private readonly BackgroundWorker mWorker;
-        private readonly InstallerProperties mProperties;
-
-        public RollBack(BackgroundWorker worker, InstallerProperties installerProperties)
+        public RollBack(BackgroundWorker worker, InstallerProperties installerProperties) : base(worker, installerProperties)
         {
-            mWorker = worker;
-            mProperties = installerProperties;
         }
 
         /* Puts the backed up folders back in place */

@@ -8,19 +8,25 @@ namespace BrilaLix.renviNo.Common
         /* Posts one miscellaneous stat to the product's cloud host */
         public static void SendMiscellaneousStatsSync(string tag, string guid, string arg1, string arg2, string version, string arg3)
         {
+            Post("stats/miscellaneousstats", new Dictionary<string, string>
+            {
+                { "tag", tag }, { "guid", guid }, { "arg1", arg1 }, { "arg2", arg2 }, { "version", version }, { "arg3", arg3 }
+            });
+        }
+
+        /* Posts to a path on the product's cloud host, the Host registry value; false when it can't be reached */
+        public static bool Post(string path, Dictionary<string, string> data)
+        {
             try
             {
-                Dictionary<string, string> data = new Dictionary<string, string>
-                {
-                    { "tag", tag }, { "guid", guid }, { "arg1", arg1 }, { "arg2", arg2 }, { "version", version }, { "arg3", arg3 }
-                };
-                string url = string.Format("{0}/stats/miscellaneousstats", RegistryManager.Instance.Host);
-                Logger.Info("Sending {0} stats: {1} {2}", tag, arg1, arg2);
-                HTTP.Client.Post(url, null, data, false);
+                Logger.Info("Sending {0}: {1}", path, string.Join(",", data.Values));
+                HTTP.Client.Post(string.Format("{0}/{1}", RegistryManager.Instance.Host, path), null, data, false);
+                return true;
             }
             catch (Exception e)
             {
-                Logger.Error("Could not send {0} stats: {1}", tag, e.Message);
+                Logger.Error("Could not send {0}: {1}", path, e.Message);
+                return false;
             }
         }
     }

@@ -52,7 +52,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 { "os", Environment.OSVersion.ToString() }, { "is64bit", Environment.Is64BitOperatingSystem.ToString() },
                 { "processors", Environment.ProcessorCount.ToString() }, { "guid", Utils.GetUserGUID() }
             };
-            installerProperties.IsSystemInfoStatsSent = InstallationalStats.Post("stats/systeminfostats", data);
+            installerProperties.IsSystemInfoStatsSent = Stats.Post("stats/systeminfostats", data);
         }
 
         /* Recover mode: removes the installed program before it is laid again */
@@ -75,7 +75,7 @@ namespace BrilaLix.renviNo.InstallerUtils
 
         public static void SendInstallEvent(string installType, string status, InstallerProperties installerProperties)
         {
-            Post("stats/installerstats", new Dictionary<string, string>
+            Stats.Post("stats/installerstats", new Dictionary<string, string>
             {
                 { "install_type", installType }, { "status", status }, { "guid", Utils.GetUserGUID() },
                 { "version", "2.5.83.6332" }, { "campaign", installerProperties.InstallerExeName }
@@ -84,27 +84,11 @@ namespace BrilaLix.renviNo.InstallerUtils
 
         public static void ReportFailure(int errorCode, InstallerProperties installerProperties)
         {
-            Post("stats/installerstats", new Dictionary<string, string>
+            Stats.Post("stats/installerstats", new Dictionary<string, string>
             {
                 { "install_type", InstallerUtils.GetInstallType(installerProperties) }, { "status", InstallStatus.FAILED.ToString() },
                 { "error_code", errorCode.ToString() }, { "guid", Utils.GetUserGUID() }, { "version", "2.5.83.6332" }
             });
-        }
-
-        /* Posts to the product's cloud host; false when it can't be reached */
-        internal static bool Post(string path, Dictionary<string, string> data)
-        {
-            try
-            {
-                Logger.Info("Sending {0}: {1}", path, string.Join(",", data.Values));
-                Common.HTTP.Client.Post(string.Format("{0}/{1}", RegistryManager.Instance.Host, path), null, data, false);
-                return true;
-            }
-            catch (Exception e)
-            {
-                Logger.Error("Could not send {0}: {1}", path, e.Message);
-                return false;
-            }
         }
     }
 

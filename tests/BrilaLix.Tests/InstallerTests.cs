@@ -134,13 +134,16 @@ namespace BrilaLix.Tests
                 Directory.Delete(Path.Combine(InstallerUi.sSetupDir, "Data"), true);
 
                 properties.IsUpgradeScenario = true;
+                properties.PrevVersionGameManagerDir = RegistryManager.Instance.GMInstallDir;
                 InstallerUi upgrade = new InstallerUi(properties);
                 Assert.Equal(-10, Install(upgrade));
                 Assert.True(Field<Panel>(upgrade, "mInstallFailedPanel").Visible);
                 Assert.Equal("Upgrade failed", Field<Label>(upgrade, "mInstallFailedTitle").Text);
-                Assert.Contains(properties.LogFilePath + "\nError Code:-10", Field<Label>(upgrade, "mInstallFailedMessage").Text);
+                Assert.Equal(BrilaLix.renviNo.Locale.Strings.GetLocalizedString("UPGRADE_FAILED_MESSAGE").Replace("\\n", "\n") + " " + properties.LogFilePath + "\nError Code:-10",
+                    Field<Label>(upgrade, "mInstallFailedMessage").Text);
                 Assert.Equal("user data", Data(properties, "Android\\Data.vdi"));
                 Assert.True(File.Exists(Path.Combine(properties.InstallDir, "HD-StartLauncher.exe")));
+                Assert.True(File.Exists(Path.Combine(properties.PrevVersionGameManagerDir, "HD-Troubleshooter.exe")));
                 Assert.False(Directory.Exists(properties.BackupDataDir));
 
                 properties.IsUpgradeScenario = false;

@@ -156,10 +156,11 @@ namespace BrilaLix.renviNo.Installer
             mWorker.ReportProgress(90, InstallerStages.ROLLING_BACK.ToString());
             try
             {
-                Restore(mProperties.BackupInstallDir, mProperties.InstallDir);
-                Restore(mProperties.BackupDataDir, mProperties.DataDir);
+                /* first: the game manager's folder, and its backup, may lie inside the data folder */
                 if (!string.IsNullOrEmpty(mProperties.BackupGameManagerDir))
                     Restore(mProperties.BackupGameManagerDir, mProperties.PrevVersionGameManagerDir);
+                Restore(mProperties.BackupInstallDir, mProperties.InstallDir);
+                Restore(mProperties.BackupDataDir, mProperties.DataDir);
                 return true;
             }
             catch (Exception e)

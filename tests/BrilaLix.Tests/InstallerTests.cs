@@ -154,5 +154,48 @@ namespace BrilaLix.Tests
                 Assert.Null(RegistryManager.Instance.Version);
             }
         }
+
+        [Fact]
+        public void WithoutUiTheInstallerExeInstallsAndExitsThenTheTroubleshooterRunsOnWhatItWrote()
+        {
+            /* Mono's CommonApplicationData is /usr/share: the setup and data folders are the real ones */
+            string setup = "/usr/share/BrilaLixSetup", dataDir = "/usr/share/Brilalix";
+            using (Sandbox sandbox = new Sandbox())
+            {
+                string bin = Directory.CreateDirectory(Path.Combine(sandbox.Dir, "bin")).FullName;
+                foreach (string file in Directory.GetFiles(Sandbox.BinDir))
+                    File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+                File.WriteAllText(Path.Combine(bin, "Oem.cfg"), File.ReadAllText(Path.Combine(bin, "Oem.cfg"))
+                    .Replace("IsShowUIDuringInstallationUninstallation=1", "IsShowUIDuringInstallationUninstallation=0"));
+                TroubleshooterRun.Run("sh", Path.Combine(TroubleshooterRun.Stubs, "../payload/lay.sh") + " " + setup);
+                try
+                {
+                    System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "Installer.exe");
+                    info.UseShellExecute = false;
+                    info.WorkingDirectory = bin;
+                    info.EnvironmentVariables["TEMP"] = sandbox.Temp;
+                    info.EnvironmentVariables["ProgramFiles"] = sandbox.Dir;
+                    using (var proc = System.Diagnostics.Process.Start(info))
+                    {
+                        Assert.True(proc.WaitForExit(120000));
+                        Assert.Equal(0, proc.ExitCode);
+                    }
+                    Assert.Contains("Not showing UI", File.ReadAllText(Path.Combine(sandbox.Temp, "BrilaLix-Installer.log")));
+                    Assert.True(File.Exists(Path.Combine(sandbox.Dir, "BrilaLix", "HD-StartLauncher.exe")));
+                    Assert.True(File.Exists(Path.Combine(dataDir, "Android\\Root.vdi")));
+                    Assert.Equal(dataDir + "\\", RegistryManager.Instance.DataDir);
+
+                    /* the troubleshooter laid into the game manager's folder logs into the LogDir the install wrote */
+                    using (var proc = System.Diagnostics.Process.Start("mono", Path.Combine(RegistryManager.Instance.GMInstallDir, "HD-Troubleshooter.exe")))
+                        Assert.True(proc.WaitForExit(60000));
+                    Assert.Contains("BrilaLix wasn't running", File.ReadAllText(Path.Combine(RegistryManager.Instance.LogDir, "Troubleshooter.log")));
+                }
+                finally
+                {
+                    Directory.Delete(setup, true);
+                    Directory.Delete(dataDir, true);
+                }
+            }
+        }
     }
 }

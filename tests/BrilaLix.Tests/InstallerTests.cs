@@ -156,7 +156,7 @@ namespace BrilaLix.Tests
         }
 
         [Fact]
-        public void WithoutUiTheInstallerExeInstallsAndExitsThenTheTroubleshooterRunsOnWhatItWrote()
+        public void WithoutUiTheInstallerExeInstallsWithItsSwitchesAndTheTroubleshooterRunsOnWhatItWrote()
         {
             /* Mono's CommonApplicationData is /usr/share: the setup and data folders are the real ones */
             string setup = "/usr/share/BrilaLixSetup", dataDir = "/usr/share/Brilalix";
@@ -168,32 +168,61 @@ namespace BrilaLix.Tests
                 File.WriteAllText(Path.Combine(bin, "Oem.cfg"), File.ReadAllText(Path.Combine(bin, "Oem.cfg"))
                     .Replace("IsShowUIDuringInstallationUninstallation=1", "IsShowUIDuringInstallationUninstallation=0"));
                 TroubleshooterRun.Run("sh", Path.Combine(TroubleshooterRun.Stubs, "../payload/lay.sh") + " " + setup);
-                try
+                int port = TroubleshooterRun.FreePort();
+                Func<string, int> install = args =>
                 {
-                    System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "Installer.exe");
+                    System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("mono", "Installer.exe " + args);
                     info.UseShellExecute = false;
                     info.WorkingDirectory = bin;
                     info.EnvironmentVariables["TEMP"] = sandbox.Temp;
                     info.EnvironmentVariables["ProgramFiles"] = sandbox.Dir;
+                    info.EnvironmentVariables["BRILALIX_PARTNER_PORT"] = port.ToString();
                     using (var proc = System.Diagnostics.Process.Start(info))
                     {
                         Assert.True(proc.WaitForExit(120000));
-                        Assert.Equal(0, proc.ExitCode);
+                        return proc.ExitCode;
                     }
+                };
+                try
+                {
+                    Assert.Equal(0, install("-generateid -partialupgrade"));
                     Assert.Contains("Not showing UI", File.ReadAllText(Path.Combine(sandbox.Temp, "BrilaLix-Installer.log")));
                     Assert.True(File.Exists(Path.Combine(sandbox.Dir, "BrilaLix", "HD-StartLauncher.exe")));
                     Assert.True(File.Exists(Path.Combine(dataDir, "Android\\Root.vdi")));
                     Assert.Equal(dataDir + "\\", RegistryManager.Instance.DataDir);
+                    Assert.Equal(1, RegistryManager.Instance.UpdatedVersion);
+                    Assert.Contains(" UPGRADE=/dev/sde1 ", RegistryManager.Instance.BootParameters);
+                    Assert.Equal("sde1", RegistryManager.Instance.BlockDevice4Name);
 
                     /* the troubleshooter laid into the game manager's folder logs into the LogDir the install wrote */
                     using (var proc = System.Diagnostics.Process.Start("mono", Path.Combine(RegistryManager.Instance.GMInstallDir, "HD-Troubleshooter.exe")))
                         Assert.True(proc.WaitForExit(60000));
                     Assert.Contains("BrilaLix wasn't running", File.ReadAllText(Path.Combine(RegistryManager.Instance.LogDir, "Troubleshooter.log")));
+
+                    /* -recover on the installed product removes the old program folder before it is laid again;
+                     * -launch: HD-StartLauncher.exe starts the BrilaLix stand-in, which answers on PartnerServerPort */
+                    File.WriteAllText(Path.Combine(sandbox.Dir, "BrilaLix", "stale.dll"), "old");
+                    Assert.Equal(0, install("-recover -launch"));
+                    Assert.False(File.Exists(Path.Combine(sandbox.Dir, "BrilaLix", "stale.dll")));
+                    Assert.True(File.Exists(Path.Combine(sandbox.Dir, "BrilaLix", "HD-StartLauncher.exe")));
+                    Assert.Equal(0, RegistryManager.Instance.UpdatedVersion);
+                    TroubleshooterRun.WaitFor(() => RegistryManager.Instance.PartnerServerPort == port);
+                    TroubleshooterRun.WaitFor(() =>
+                    {
+                        try { return new System.Net.WebClient().DownloadString("http://127.0.0.1:" + port + "/isGMVisible").Contains("success"); }
+                        catch (System.Net.WebException) { return false; }
+                    });
                 }
                 finally
                 {
+                    /* the stand-in is no child of ours: wait until it is gone, so no later test sees a BrilaLix running */
+                    foreach (var product in System.Diagnostics.Process.GetProcessesByName("BrilaLix"))
+                        product.Kill();
+                    TroubleshooterRun.WaitFor(() => System.Diagnostics.Process.GetProcessesByName("BrilaLix").Length == 0);
                     Directory.Delete(setup, true);
                     Directory.Delete(dataDir, true);
+                    if (Directory.Exists(dataDir + ".old"))
+                        Directory.Delete(dataDir + ".old", true);
                 }
             }
         }

@@ -151,7 +151,7 @@ namespace BrilaLix.Tests
             catch (HttpListenerException) { }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

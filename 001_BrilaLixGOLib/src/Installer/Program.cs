@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using BrilaLix.renviNo.Common;
 
@@ -8,7 +9,7 @@ namespace BrilaLix.renviNo.Installer
     static class Program
     {
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             InstallerProperties properties = new InstallerProperties();
             string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -17,6 +18,10 @@ namespace BrilaLix.renviNo.Installer
             properties.GameManagerDir = Path.Combine(commonAppData, "BrilalixGameManager");
             properties.LogFilePath = Path.Combine(Environment.GetEnvironmentVariable("TEMP") ?? "", "BrilaLix-Installer.log");
             properties.InstallerExeName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
+            properties.IsLaunchAppPlayerOnInstallation = args.Contains("-launch");
+            properties.IsRecoverMode = args.Contains("-recover");
+            properties.GenerateID = args.Contains("-generateid");
+            properties.IsPartialUpgrade = args.Contains("-partialupgrade");
             Logger.InitLog(properties.LogFilePath, "Installer");
             if (Utils.IsAlreadyRunning("Global\\BrilaLix_Installer_Lock", out InstallerUi.sInstallerLock))
             {

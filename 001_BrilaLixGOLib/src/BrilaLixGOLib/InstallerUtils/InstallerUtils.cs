@@ -58,7 +58,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         /* Recover mode: removes the installed program before it is laid again */
         public static void UninstallPreviousVersion()
         {
-            string installDir = RegistryManager.Instance.InstallDir;
+            string installDir = RegistryManager.Instance.InstallDir?.TrimEnd('\\');
             if (!string.IsNullOrEmpty(installDir) && Directory.Exists(installDir))
                 Directory.Delete(installDir, true);
         }

@@ -6,7 +6,7 @@
 set -e
 top=$(cd "$(dirname "$0")/../.." && pwd)
 setup=$1
-mkdir -p "$setup/Program" "$setup/Data/BrilalixGameManager" "$setup/Data/UserData"
+mkdir -p "$setup/Program" "$setup/Data/BrilalixGameManager" "$setup/Data/UserData" "$setup/Data/Logs\\"
 cp "$top/stubs/payload/HD-StartLauncher.exe" "$top/stubs/brilalix/HD-Adb.exe" "$top/stubs/brilalix/BrilaLix" "$setup/Program/"
 for f in Root.vdi Data.vdi SDCard.vdi Prebundled.vdi initrd.img kernel.elf; do
     echo "stand-in $f" > "$setup/Data/Android\\$f"

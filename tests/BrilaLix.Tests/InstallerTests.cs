@@ -187,6 +187,7 @@ namespace BrilaLix.Tests
                 {
                     Assert.Equal(0, install("-generateid -partialupgrade"));
                     Assert.Contains("Not showing UI", File.ReadAllText(Path.Combine(sandbox.Temp, "BrilaLix-Installer.log")));
+                    Assert.True(File.Exists(Path.Combine(RegistryManager.Instance.LogDir, "installer.log")));
                     Assert.True(File.Exists(Path.Combine(sandbox.Dir, "BrilaLix", "HD-StartLauncher.exe")));
                     Assert.True(File.Exists(Path.Combine(dataDir, "Android\\Root.vdi")));
                     Assert.Equal(dataDir + "\\", RegistryManager.Instance.DataDir);

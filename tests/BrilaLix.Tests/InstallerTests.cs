@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -19,9 +20,9 @@ namespace BrilaLix.Tests
             return (T)typeof(InstallerUi).GetField(name, Private).GetValue(ui);
         }
 
-        private static void Call(InstallerUi ui, string name)
+        private static void Call(InstallerUi ui, string name, EventArgs e = null)
         {
-            typeof(InstallerUi).GetMethod(name, Private).Invoke(ui, new object[] { null, null });
+            typeof(InstallerUi).GetMethod(name, Private).Invoke(ui, new object[] { null, e });
         }
 
         private static InstallerProperties Properties(Sandbox sandbox)
@@ -41,7 +42,7 @@ namespace BrilaLix.Tests
         private static int Install(InstallerUi ui)
         {
             Call(ui, "BWInstallProductDoWork");
-            Call(ui, "BWInstallProductRunWorkerCompleted");
+            Call(ui, "BWInstallProductRunWorkerCompleted", new RunWorkerCompletedEventArgs(null, null, false));
             return Field<int>(ui, "result");
         }
 
@@ -71,6 +72,8 @@ namespace BrilaLix.Tests
                 Assert.True(Field<Panel>(ui, "mMarketPanel").Visible);
                 Call(ui, "AppCommChkClicked");
                 Assert.False(properties.AppComm);
+                Call(ui, "AppStoreAccessChkClicked");
+                Assert.False(properties.AppStoreAccess);
                 Field<Button>(ui, "mBtnGoBack").PerformClick();
                 Assert.True(Field<Panel>(ui, "mInstallDirPanel").Visible);
                 ui.Dispose();
@@ -91,10 +94,14 @@ namespace BrilaLix.Tests
                 Assert.Matches(" amd=[01] ", RegistryManager.Instance.BootParameters);
                 Assert.Equal(Path.Combine(properties.DataDir, "BrilalixGameManager"), RegistryManager.Instance.GMInstallDir);
                 Assert.Equal(properties.DataDir + "\\", RegistryManager.Instance.DataDir);
-                Assert.Equal(Path.Combine(properties.InstallDir, "HD-Agent.exe"),
+                Assert.Equal("\"" + Path.Combine(properties.InstallDir, "HD-Agent.exe") + "\"",
                     Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run", "BrilaLix Agent", null));
                 using (RegistryKey apk = Registry.ClassesRoot.OpenSubKey("Brilalix.Apk"))
                     Assert.Equal("BrilaLix Android Package File", apk.GetValue(""));
+                Assert.Equal("\"" + Path.Combine(properties.InstallDir, "HD-ApkHandler.exe") + "\" \"%1\"",
+                    Registry.GetValue(@"HKEY_CLASSES_ROOT\Brilalix.Apk\Shell\open\command", "", null));
+                RegistryManager.Instance.NetworkInboundRules = null;
+                Assert.Null(RegistryManager.Instance.NetworkInboundRules);
                 ui.Dispose();
             }
         }
@@ -108,6 +115,8 @@ namespace BrilaLix.Tests
                 Assert.Equal(0, Install(new InstallerUi(properties)));
                 File.WriteAllText(Path.Combine(properties.DataDir, "Android\\Data.vdi"), "user data");
                 File.WriteAllText(Path.Combine(properties.DataDir, "Android\\Root.vdi"), "old system");
+                File.WriteAllText(Path.Combine(properties.DataDir, "UserData", "keys.cfg"), "user keys");
+                File.WriteAllText(Path.Combine(InstallerUi.sSetupDir, "Data", "UserData", "keys.cfg"), "default keys");
                 File.WriteAllText(Path.Combine(sandbox.Temp, Strings.UserInfoBackupFileName), "RegisteredEmail user@mail.example\nToken t0k3n\n");
 
                 properties.IsUpgradeScenario = true;
@@ -115,6 +124,7 @@ namespace BrilaLix.Tests
                 Assert.Equal(0, Install(new InstallerUi(properties)));
                 Assert.Equal("user data", Data(properties, "Android\\Data.vdi"));
                 Assert.Equal("stand-in Root.vdi", Data(properties, "Android\\Root.vdi"));
+                Assert.Equal("user keys", Data(properties, Path.Combine("UserData", "keys.cfg")));
                 Assert.Equal("old system", File.ReadAllText(Path.Combine(properties.BackupDataDir, "Android\\Root.vdi")));
                 Assert.True(File.Exists(Path.Combine(properties.BackupInstallDir, "HD-StartLauncher.exe")));
                 Assert.Equal("user@mail.example", RegistryManager.Instance.RegisteredEmail);
@@ -156,6 +166,24 @@ namespace BrilaLix.Tests
         }
 
         [Fact]
+        public void AWorkerExceptionOrADataFolderOnNoDriveFailsTheInstall()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                InstallerProperties properties = Properties(sandbox);
+                string reason = "";
+                Assert.NotEqual(0, new BrilaLix.renviNo.PreInstallChecker.PreInstallChecks(properties, properties.InstallDir, @"Z:\Brilalix").PerformPreInstallChecks(ref reason));
+                Assert.Contains(@"Z:\Brilalix", reason);
+
+                InstallerUi ui = new InstallerUi(properties);
+                Call(ui, "BWInstallProductRunWorkerCompleted", new RunWorkerCompletedEventArgs(null, new IOException("disk full"), false));
+                Assert.True(Field<int>(ui, "result") < 0);
+                Assert.True(Field<Panel>(ui, "mInstallFailedPanel").Visible);
+                ui.Dispose();
+            }
+        }
+
+        [Fact]
         public void WithoutUiTheInstallerExeInstallsWithItsSwitchesAndTheTroubleshooterRunsOnWhatItWrote()
         {
             /* Mono's CommonApplicationData is /usr/share: the setup and data folders are the real ones */
@@ -166,7 +194,7 @@ namespace BrilaLix.Tests
                 foreach (string file in Directory.GetFiles(Sandbox.BinDir))
                     File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
                 File.WriteAllText(Path.Combine(bin, "Oem.cfg"), File.ReadAllText(Path.Combine(bin, "Oem.cfg"))
-                    .Replace("IsShowUIDuringInstallationUninstallation=1", "IsShowUIDuringInstallationUninstallation=0"));
+                    .Replace("IsShowUIDuringInstallationUninstallation=1", "IsShowUIDuringInstallationUninstallation=0") + "IsNewerOemSetting=1\n");
                 TroubleshooterRun.Run("sh", Path.Combine(TroubleshooterRun.Stubs, "../payload/lay.sh") + " " + setup);
                 int port = TroubleshooterRun.FreePort();
                 Func<string, int> install = args =>

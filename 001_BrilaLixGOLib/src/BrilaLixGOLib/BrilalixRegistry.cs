@@ -387,7 +387,7 @@ namespace BrilaLix.renviNo.Installer
             try
             {
                 String subKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-                String value = Path.Combine(installerProperties.InstallDir, "HD-Agent.exe");
+                String value = "\"" + Path.Combine(installerProperties.InstallDir, "HD-Agent.exe") + "\"";
 
                 RegistryKey k = Registry.CurrentUser.CreateSubKey(subKey);
 
@@ -425,7 +425,7 @@ namespace BrilaLix.renviNo.Installer
             using (RegistryKey regKey = Registry.ClassesRoot.CreateSubKey("Brilalix.Apk\\Shell\\open\\command"))
             {
                 string apkHandlerPath = Path.Combine(installerProperties.InstallDir, "HD-ApkHandler.exe");
-                string commandValue = string.Format(@"{0} ""%1""", apkHandlerPath);
+                string commandValue = string.Format(@"""{0}"" ""%1""", apkHandlerPath);
                 regKey.SetValue("", commandValue);
             }
             Logger.Info("SetApkHanderOpenWithRegistry end");

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.InstallerUtils;
 using Microsoft.Win32;
@@ -21,12 +22,13 @@ namespace BrilaLix.renviNo.PreInstallChecker
         public int PerformPreInstallChecks(ref string reason)
         {
             string folder = mDataDir;
-            while (!Directory.Exists(folder))
+            while (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                 folder = Path.GetDirectoryName(folder);
-            long free = new DriveInfo(Path.GetFullPath(folder)).AvailableFreeSpace;
+            /* a folder on a drive that does not exist has no free space */
+            long free = string.IsNullOrEmpty(folder) ? 0 : new DriveInfo(Path.GetFullPath(folder)).AvailableFreeSpace;
             if (free < MinimumFreeSpace)
             {
-                reason = string.Format("BrilaLix needs at least 1 GB free for its data in {0}", folder);
+                reason = string.Format("BrilaLix needs at least 1 GB free for its data in {0}", string.IsNullOrEmpty(folder) ? mDataDir : folder);
                 return -2;
             }
             return 0;
@@ -88,13 +90,7 @@ namespace BrilaLix.renviNo.Installer
                 mWorker.ReportProgress(50, InstallerStages.COPYING_DATA_FILES.ToString());
                 Directory.CreateDirectory(mProperties.DataDir);
                 foreach (string entry in Directory.GetFileSystemEntries(Path.Combine(InstallerUi.sSetupDir, "Data")))
-                {
-                    string target = Path.Combine(mProperties.DataDir, Path.GetFileName(entry));
-                    if (mProperties.IsUpgradeScenario && IsUserData(entry) && File.Exists(target))
-                        Logger.Info("Keeping the user's {0}", target);
-                    else
-                        Files.Copy(entry, target);
-                }
+                    Files.Copy(entry, Path.Combine(mProperties.DataDir, Path.GetFileName(entry)), KeepsUserData);
             }
             catch (Exception e)
             {
@@ -111,10 +107,18 @@ namespace BrilaLix.renviNo.Installer
             return 0;
         }
 
-        private static bool IsUserData(string path)
+        /* On upgrade the user's disk images and UserData, wherever the copy reaches them, stay as they are */
+        private bool KeepsUserData(string target)
         {
-            string name = Path.GetFileName(path);
-            return name == "Android\\Data.vdi" || name == "Android\\SDCard.vdi" || name == "UserData";
+            if (!mProperties.IsUpgradeScenario || !IsUserData(target) || !(File.Exists(target) || Directory.Exists(target)))
+                return false;
+            Logger.Info("Keeping the user's {0}", target);
+            return true;
+        }
+
+        private bool IsUserData(string path)
+        {
+            return new[] { "Android\\Data.vdi", "Android\\SDCard.vdi", "UserData" }.Any(name => path == Path.Combine(mProperties.DataDir, name));
         }
     }
 

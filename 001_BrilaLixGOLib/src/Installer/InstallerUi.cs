@@ -232,6 +232,7 @@ namespace BrilaLix.renviNo.Installer
             int LogicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
             int PhysicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);
             graphics.ReleaseHdc(desktop);
+            graphics.Dispose();
             float ScreenScalingFactor = (float)LogicalScreenHeight / PhysicalScreenHeight;
             sDpi = (int)(sDpi * ScreenScalingFactor);
             sScaleMultiplier = (float)sDpi / 96.0f;
@@ -777,10 +778,12 @@ namespace BrilaLix.renviNo.Installer
         {
             if(sChkAppStoreStatus) {
                 sChkAppStoreStatus = false;
+                installerProperties.AppStoreAccess = false;
                 mPbChkAppStoreAccess.BackgroundImage = Image.FromFile("unchecked.png");    
             }
             else {
                 sChkAppStoreStatus = true;
+                installerProperties.AppStoreAccess = true;
                 mPbChkAppStoreAccess.BackgroundImage = Image.FromFile("checked.png");    
 
             }
@@ -1055,6 +1058,12 @@ namespace BrilaLix.renviNo.Installer
             if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
             {
                 EnableCloseButton();
+            }
+            if (e.Error != null)
+            {
+                //the worker stopped on an exception, nothing was rolled back
+                Logger.Error("Installation failed with exception: {0}", e.Error.ToString());
+                result = -(Math.Abs(result) | MARK_ROLLBACK_FAILURE);
             }
             if (result == 0)
             {

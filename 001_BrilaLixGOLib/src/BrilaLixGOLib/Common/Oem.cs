@@ -29,6 +29,8 @@ namespace BrilaLix.renviNo.Common
                 if (eq <= 0)
                     continue;
                 PropertyInfo property = typeof(Oem).GetProperty(line.Substring(0, eq).Trim());
+                if (property == null)
+                    continue;
                 string value = line.Substring(eq + 1).Trim();
                 property.SetValue(oem, property.PropertyType == typeof(bool) ? value == "1" || value.ToLower() == "true" : Convert.ChangeType(value, property.PropertyType));
             }

@@ -29,7 +29,10 @@ namespace BrilaLix.renviNo.Common
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(BaseKeyPath))
             {
-                key.SetValue(name, value ?? "");
+                if (value == null)
+                    key.DeleteValue(name, false);
+                else
+                    key.SetValue(name, value);
             }
         }
 
@@ -172,7 +175,7 @@ namespace BrilaLix.renviNo.Common
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(BaseKeyPath, true))
                 {
                     RegistrySecurity security = key.GetAccessControl();
-                    security.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), RegistryRights.FullControl,
+                    security.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), RegistryRights.ReadKey | RegistryRights.WriteKey,
                         inherit ? InheritanceFlags.ContainerInherit : InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                     key.SetAccessControl(security);
                 }

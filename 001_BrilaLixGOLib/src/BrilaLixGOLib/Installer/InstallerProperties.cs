@@ -17,6 +17,7 @@ namespace BrilaLix.renviNo.Installer
         public bool IsRecoverMode { get; set; }
         public bool IsLaunchAppPlayerOnInstallation { get; set; }
         public bool IsSystemInfoStatsSent { get; set; }
+        public bool AppStoreAccess { get; set; } = true;
         public bool AppComm { get; set; } = true;
         public bool GenerateID { get; set; }
         public int GlRenderMode { get; set; }

@@ -124,17 +124,20 @@ namespace BrilaLix.renviNo.InstallerUtils
 
     public static class Files
     {
-        /* Copies a file, or a folder with all it holds, overwriting what is there */
-        public static void Copy(string source, string destination)
+        /* Copies a file, or a folder with all it holds, overwriting what is there; a destination that keep answers true for is left as it is */
+        public static void Copy(string source, string destination, Predicate<string> keep = null)
         {
+            if (keep != null && keep(destination))
+                return;
             if (File.Exists(source))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(destination));
                 File.Copy(source, destination, true);
                 return;
             }
             Directory.CreateDirectory(destination);
             foreach (string entry in Directory.GetFileSystemEntries(source))
-                Copy(entry, Path.Combine(destination, Path.GetFileName(entry)));
+                Copy(entry, Path.Combine(destination, Path.GetFileName(entry)), keep);
         }
     }
 }

@@ -11,10 +11,10 @@ namespace BrilaLix.Tests
     /* End to end: the BrilaLix stand-in posts a window message to the real HD-Troubleshooter.exe */
     public class TroubleshooterTests
     {
-        public static string Manifest(string issue, string detection, string solutions)
+        public static string Manifest(string issue, string detection, string solutions, bool checkRunning = true)
         {
             return ("{'Versions':{'Version':[{'Value':'AllVersion','Issues':{'Issue':[{'Value':'" + issue +
-                "','CheckIfBrilaLixRunning':true,'Combinations':[{'Value':'1','Detection':" + detection +
+                "','CheckIfBrilaLixRunning':" + checkRunning.ToString().ToLower() + ",'Combinations':[{'Value':'1','Detection':" + detection +
                 ",'Solutions':[" + solutions + "]}]}]}}]}}").Replace('\'', '"');
         }
 
@@ -120,11 +120,11 @@ namespace BrilaLix.Tests
             }
         }
 
-        private static TroubleshooterRun CopyOnRpc(string firstSolution = "")
+        private static TroubleshooterRun CopyOnRpc(string firstSolution = "", bool checkRunning = true)
         {
             TroubleshooterRun run = new TroubleshooterRun();
             run.WriteManifest(Manifest("GoogleRPC", "{}", firstSolution +
-                "{'Type':'CopyFile','SourceDir':'InstallDir','SourceRelativePath':'a.txt','DestinationDir':'DataDir','DestinationRelativePath':'a.txt'}"));
+                "{'Type':'CopyFile','SourceDir':'InstallDir','SourceRelativePath':'a.txt','DestinationDir':'DataDir','DestinationRelativePath':'a.txt'}", checkRunning));
             File.WriteAllText(Path.Combine(run.InstallDir, "a.txt"), "a");
             return run;
         }
@@ -147,6 +147,18 @@ namespace BrilaLix.Tests
                 run.WaitForStat("solution_applied GoogleRPC");
                 Assert.True(File.Exists(Path.Combine(run.DataDir, "a.txt")));
                 Assert.Contains("\"NumAttempts\":1", RegistryManager.Instance.TroubleshooterFrequencyJson);
+            }
+        }
+
+        [Fact]
+        public void AnIssueThatAsksForNoRunningCheckIsTroubleshotToo()
+        {
+            using (TroubleshooterRun run = CopyOnRpc("", false))
+            {
+                run.StartTroubleshooter();
+                run.Post(1090);
+                run.WaitForStat("solution_applied GoogleRPC");
+                Assert.True(File.Exists(Path.Combine(run.DataDir, "a.txt")));
             }
         }
 

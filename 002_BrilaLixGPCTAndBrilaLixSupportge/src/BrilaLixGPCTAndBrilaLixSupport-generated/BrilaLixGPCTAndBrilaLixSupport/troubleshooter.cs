@@ -260,6 +260,8 @@ namespace BrilaLix.renviNo.Troubleshooter
                 }
                 Logger.Info("Enqued work: " + tag);
             }
+            else
+                IssueTags.Remove(tag);
         }
 
         private bool CheckIfGameManagerVisible()
@@ -484,6 +486,8 @@ namespace BrilaLix.renviNo.Troubleshooter
                                 isDetected = false;
                             }
                         }
+                        if (isDetected)
+                            break;
                     }
                 }
                 else
@@ -528,6 +532,8 @@ namespace BrilaLix.renviNo.Troubleshooter
                             break;
                         }
                         isDetected = GoThroughRegistryValue(reg);
+                        if (isDetected)
+                            break;
                     }
                 }
                 else
@@ -562,7 +568,7 @@ namespace BrilaLix.renviNo.Troubleshooter
             using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(fullKeyPath))
             {
                 string dummy = "regKeyNotExist";
-                string regFetchedValue = regKey == null ? dummy : (string)regKey.GetValue(reg.Name, dummy);
+                string regFetchedValue = regKey == null ? dummy : Convert.ToString(regKey.GetValue(reg.Name, dummy));
                 Logger.Info("Expected Json Value/Actual Value: {0}/{1}", reg.Value, regFetchedValue);
                 //if reg key should exist as per json
                 if (reg.ShouldExist)
@@ -684,6 +690,8 @@ namespace BrilaLix.renviNo.Troubleshooter
                             Logger.Info("Logcat value is null or an empty string");
                             isDetected = true;
                         }
+                        if (isDetected)
+                            break;
                     }
                 }
                 else
@@ -798,7 +806,7 @@ namespace BrilaLix.renviNo.Troubleshooter
             //then we fetch issue corresponding to tag from json
             Issue detectedIssue = version.Issues.Issue.Find(x => x.Value.Contains(issueTag));
 
-            if (detectedIssue.CheckIfBrilaLixRunning && CheckBrilaLixRunning())
+            if (!detectedIssue.CheckIfBrilaLixRunning || CheckBrilaLixRunning())
             {
                 //if we were able to retrieve issues corresponding to issue tag
                 if (detectedIssue != null && detectedIssue.Combinations != null && detectedIssue.Combinations.Count > 0)

@@ -11,5 +11,5 @@ cp "$top/stubs/payload/HD-StartLauncher.exe" "$top/stubs/brilalix/HD-Adb.exe" "$
 for f in Root.vdi Data.vdi SDCard.vdi Prebundled.vdi initrd.img kernel.elf; do
     echo "stand-in $f" > "$setup/Data/Android\\$f"
 done
-cp "$top"/002_BrilaLixGPCTAndBrilaLixSupportge/src/HD-Troubleshooter/bin/Debug/net48/*.* "$setup/Data/BrilalixGameManager/"
+cp "$top"/src/HD-Troubleshooter/bin/Debug/net48/*.* "$setup/Data/BrilalixGameManager/"
 cp "$setup/Data/BrilalixGameManager/HD-Troubleshooter.exe" "$setup/Data/BrilalixGameManager\\HD-Troubleshooter.exe"

@@ -92,18 +92,15 @@ namespace BrilaLix.renviNo.Troubleshooter
             {
                 case WM_USER_TROUBLESHOOT_STUCK_AT_LOADING:
                     Logger.Info("Received message WM_USER_TROUBLESHOOT_STUCK_AT_LOADING");
-                    string tsIssueTag = STUCK_AT_LOADING_TAG;
-                    AddToQueue(tsIssueTag);
+                    AddToQueue(STUCK_AT_LOADING_TAG);
                     break;
                 case WM_USER_TROUBLESHOOT_BLACK_SCREEN:
                     Logger.Info("Received message WM_USER_TROUBLESHOOT_BLACK_SCREEN");
-                    string tsIssueTag2 = BLACK_SCREEN_TAG;
-                    AddToQueue(tsIssueTag2);
+                    AddToQueue(BLACK_SCREEN_TAG);
                     break;
                 case WM_USER_TROUBLESHOOT_RPC:
                     Logger.Info("Received message WM_USER_TROUBLESHOOT_RPC");
-                    string tsIssueTag3 = RPC_ERROR_TAG;
-                    AddToQueue(tsIssueTag3);
+                    AddToQueue(RPC_ERROR_TAG);
                     break;
             }
             base.WndProc(ref m);
@@ -567,8 +564,8 @@ namespace BrilaLix.renviNo.Troubleshooter
 
             using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(fullKeyPath))
             {
-                string dummy = "regKeyNotExist";
-                string regFetchedValue = regKey == null ? dummy : Convert.ToString(regKey.GetValue(reg.Name, dummy));
+                string missingValue = "regKeyNotExist";
+                string regFetchedValue = regKey == null ? missingValue : Convert.ToString(regKey.GetValue(reg.Name, missingValue));
                 Logger.Info("Expected Json Value/Actual Value: {0}/{1}", reg.Value, regFetchedValue);
                 //if reg key should exist as per json
                 if (reg.ShouldExist)
@@ -633,7 +630,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                 }
                 else
                 {
-                    if (regFetchedValue == dummy && !reg.ShouldExist)
+                    if (regFetchedValue == missingValue && !reg.ShouldExist)
                     {
                         Logger.Info("Boolean true for regFetchedValue check");
                         isDetected = true;
@@ -812,8 +809,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                 if (detectedIssue != null && detectedIssue.Combinations != null && detectedIssue.Combinations.Count > 0)
                 {
                     //we get a list of all combinations (i.e. set of detection and solution methods) present in the json
-                    List<Combination> combinations = new List<Combination>();
-                    combinations = detectedIssue.Combinations;
+                    List<Combination> combinations = detectedIssue.Combinations;
 
                     //we get the last detection mothod in the combination list
                     //to finally decide if we need to send detection or verification tes
@@ -836,7 +832,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                     continue;
                                 else
                                 {
-                                    SendMiscTSStatsASync("solved", issueTag);
+                                    SendMiscTSStatsASync(SOLVED, issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
                                     break;
                                 }
@@ -851,7 +847,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                     continue;
                                 else
                                 {
-                                    SendMiscTSStatsASync("solved", issueTag);
+                                    SendMiscTSStatsASync(SOLVED, issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
                                     break;
                                 }
@@ -866,7 +862,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                     continue;
                                 else
                                 {
-                                    SendMiscTSStatsASync("solved", issueTag);
+                                    SendMiscTSStatsASync(SOLVED, issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
                                     break;
                                 }
@@ -881,7 +877,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                     continue;
                                 else
                                 {
-                                    SendMiscTSStatsASync("solved", issueTag);
+                                    SendMiscTSStatsASync(SOLVED, issueTag);
                                     RemoveExecutedIssueFromRegistry(issueTag);
                                     break;
                                 }
@@ -891,7 +887,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                             if (canApplySolution)
                             {
                                 Logger.Info("Sending detected stats");
-                                SendMiscTSStatsASync("detected", issueTag);
+                                SendMiscTSStatsASync(ISSUE_DETECTED, issueTag);
                             }
                             if (CheckIfGameManagerVisible())
                             {
@@ -906,7 +902,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                                     else
                                     {
                                         AddExecutedIssueToRegistry(issueTag);
-                                        SendMiscTSStatsASync("solution_applied", issueTag);
+                                        SendMiscTSStatsASync(SOLUTION_APPLIED, issueTag);
                                     }
                                     break;
                                     #endregion
@@ -917,7 +913,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                             //solution was applied before, the issue still exists
                             if (CheckIfGameManagerVisible() && !canApplySolution)
                             {
-                                SendMiscTSStatsASync("not_solved", issueTag);
+                                SendMiscTSStatsASync(NOT_SOLVED, issueTag);
                                 RemoveExecutedIssueFromRegistry(issueTag);
                                 break;
                             }
@@ -969,7 +965,7 @@ namespace BrilaLix.renviNo.Troubleshooter
         */
         private static bool ValidateTroubleshooterJsonObj(ref Version version, string issueTag)
         {
-            List<Version> versions = new List<Version>();
+            List<Version> versions;
             if (troubleshooterjsonObj != null && troubleshooterjsonObj.Versions != null)
             {
                 versions = troubleshooterjsonObj.Versions.Version;
@@ -1136,15 +1132,15 @@ namespace BrilaLix.renviNo.Troubleshooter
                 {
                     Logger.Info("TroubleshooterFrequnecyJson does not exist");
                     //first time we are doing troubleshooting
-                    int tsFreq = RegistryManager.Instance.TroubleshooterDuration;
-                    int tsCount = RegistryManager.Instance.TroubleshooterFrequency;
-                    troubleshooterExecJsonObj.Time = tsFreq;
-                    troubleshooterExecJsonObj.Frequency = tsCount;
+                    int tsDuration = RegistryManager.Instance.TroubleshooterDuration;
+                    int tsFrequency = RegistryManager.Instance.TroubleshooterFrequency;
+                    troubleshooterExecJsonObj.Time = tsDuration;
+                    troubleshooterExecJsonObj.Frequency = tsFrequency;
                     troubleshooterExecJsonObj.RegIssues = new List<RegIssue>();
                     CreateIssueTagForJson(issueTag, troubleshooterExecJsonObj);
                     string regFreqJsonString = JsonConvert.SerializeObject(troubleshooterExecJsonObj);
-                    RegistryManager.Instance.TroubleshooterDuration = tsFreq;
-                    RegistryManager.Instance.TroubleshooterFrequency = tsCount;
+                    RegistryManager.Instance.TroubleshooterDuration = tsDuration;
+                    RegistryManager.Instance.TroubleshooterFrequency = tsFrequency;
                     RegistryManager.Instance.TroubleshooterFrequencyJson = regFreqJsonString;
                 }
                 else
@@ -1244,8 +1240,7 @@ namespace BrilaLix.renviNo.Troubleshooter
                 else
                 {
                     Logger.Info("File exists, taking a backup (appending .bak)");
-                    bool overwrite = true;
-                    File.Copy(destPath, destPath + ".bak", overwrite);
+                    File.Copy(destPath, destPath + ".bak", true);
                 }
 
                 if (!solution.IsSourceCloud)

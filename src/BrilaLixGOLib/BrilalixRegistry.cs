@@ -42,13 +42,13 @@ namespace BrilaLix.renviNo.Installer
             {
                 string userGUID = Utils.GetUserGUID();
                 string logPath = Path.Combine(installerProperties.DataDir, "Logs\\");
-                string UserDefinedDir = Directory.GetParent(installerProperties.DataDir).ToString();
+                string userDefinedDir = Directory.GetParent(installerProperties.DataDir).ToString();
                 string version = "2.5.83.6332";
                 string[] verList = version.Split('.');
 
                 RegistryManager.Instance.InstallDir = installerProperties.InstallDir + "\\";
                 RegistryManager.Instance.DataDir = installerProperties.DataDir + "\\";
-                RegistryManager.Instance.UserDefinedDir = UserDefinedDir;
+                RegistryManager.Instance.UserDefinedDir = userDefinedDir;
                 RegistryManager.Instance.LogDir = logPath;
                 RegistryManager.Instance.InstallPlatform = "Desktop";
                 RegistryManager.Instance.Version = version;
@@ -105,7 +105,6 @@ namespace BrilaLix.renviNo.Installer
                     " bstandroidport=9999" + " GlMode=1";
                 string armSwitch = "true";
 
-                string strVersion = version;
                 string strOem = Oem.Instance.OEM;
                 string language = CultureInfo.CurrentCulture.Name;
 
@@ -133,7 +132,7 @@ namespace BrilaLix.renviNo.Installer
 
                 bootParams = bootParams +
                     string.Format(" armSwitch={0} VERSION={1} OEM={2} LANG={3} country={4} caCode={5} pcode={6} OEMFEATURES={7} DNS2={8} GUID={9}",
-                    armSwitch, strVersion, strOem, language, country, caCode, pcode, pOEMFeatures, dnsvalue, userGUID);
+                    armSwitch, version, strOem, language, country, caCode, pcode, pOEMFeatures, dnsvalue, userGUID);
 
                 if (!caSelector.Equals(""))
                 {
@@ -214,10 +213,9 @@ namespace BrilaLix.renviNo.Installer
                     RegistryManager.Instance.BlockDevice4Path = updatePath;
                 }
 
-                ulong oEMFeatures = Oem.Instance.WindowsOEMFeatures;
                 uint features;
                 uint featuresHigh;
-                Features.GetHighLowFeatures(oEMFeatures, out featuresHigh, out features);
+                Features.GetHighLowFeatures(Oem.Instance.WindowsOEMFeatures, out featuresHigh, out features);
                 RegistryManager.Instance.Features = (int)features;
                 RegistryManager.Instance.FeaturesHigh = (int)featuresHigh;
 
@@ -299,24 +297,24 @@ namespace BrilaLix.renviNo.Installer
                 RegistryManager.Instance.SharedFolder0Path = sharedFolderPath;
                 RegistryManager.Instance.SharedFolder0Writable = 1;
 
-                string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+                string picturesPath = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                 RegistryManager.Instance.SharedFolder1Name = "Pictures";
-                RegistryManager.Instance.SharedFolder1Path = folderPath;
+                RegistryManager.Instance.SharedFolder1Path = picturesPath;
                 RegistryManager.Instance.SharedFolder1Writable = 1;
 
-                string folderPath1 = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_PICTURES);
+                string publicPicturesPath = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_PICTURES);
                 RegistryManager.Instance.SharedFolder2Name = "PublicPictures";
-                RegistryManager.Instance.SharedFolder2Path = folderPath1;
+                RegistryManager.Instance.SharedFolder2Path = publicPicturesPath;
                 RegistryManager.Instance.SharedFolder2Writable = 1;
 
-                string folderPath2 = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 RegistryManager.Instance.SharedFolder3Name = "Documents";
-                RegistryManager.Instance.SharedFolder3Path = folderPath2;
+                RegistryManager.Instance.SharedFolder3Path = documentsPath;
                 RegistryManager.Instance.SharedFolder3Writable = 1;
 
-                string folderPath3 = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_DOCUMENTS);
+                string publicDocumentsPath = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_DOCUMENTS);
                 RegistryManager.Instance.SharedFolder4Name = "PublicDocuments";
-                RegistryManager.Instance.SharedFolder4Path = folderPath3;
+                RegistryManager.Instance.SharedFolder4Path = publicDocumentsPath;
                 RegistryManager.Instance.SharedFolder4Writable = 1;
 
                 string inputMapperSharedFolderPath = Path.Combine(installerProperties.DataDir, "UserData\\InputMapper");
@@ -352,7 +350,7 @@ namespace BrilaLix.renviNo.Installer
             }
         }
 
-        private void SetLatLangInRegistry(RegistryKey guestsAndroidConfigKey)
+        private void SetLatLongInRegistry(RegistryKey guestsAndroidConfigKey)
         {
             //Download from current host only
             try

@@ -237,8 +237,8 @@ namespace BrilaLix.renviNo.Installer
             sDpi = (int)(sDpi * ScreenScalingFactor);
             sScaleMultiplier = (float)sDpi / 96.0f;
             Logger.Info("sDpi: {0}", sDpi);
-            string sLocalePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramData\\Locales");
-            sLocalizedString = Strings.InitLocalization(sLocalePath);
+            string localePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramData\\Locales");
+            sLocalizedString = Strings.InitLocalization(localePath);
             try
             {
                 PrivateFontCollection fonts = new PrivateFontCollection();
@@ -348,7 +348,7 @@ namespace BrilaLix.renviNo.Installer
             mBtnTermsNext.Cursor = ActuallyLoadCursor("Cursor.cur");
 
             mLinkLbl = new LinkLabel();
-            mLinkLbl.Text = string.Format("Terms of Use/Privacy Policy");
+            mLinkLbl.Text = "Terms of Use/Privacy Policy";
             mLinkLbl.DisabledLinkColor = Color.Red;
             mLinkLbl.VisitedLinkColor = Color.Blue;
             mLinkLbl.LinkBehavior = LinkBehavior.HoverUnderline;
@@ -562,9 +562,7 @@ namespace BrilaLix.renviNo.Installer
             mInstallPanel.Visible = false;
             
             mLblInstalling = new Label();
-            string lblInstalling = "Installing BrilaLix";
-            lblInstalling = Strings.GetLocalizedString("INSTALLINGBRILALIX");
-            mLblInstalling.Text = lblInstalling;
+            mLblInstalling.Text = Strings.GetLocalizedString("INSTALLINGBRILALIX");
             mLblInstalling.ForeColor = Color.FromArgb(80, 80, 94);
             mLblInstalling.AutoSize = false;
             mLblInstalling.Left = 0;
@@ -1108,7 +1106,7 @@ namespace BrilaLix.renviNo.Installer
             }
         }
 
-        public static void HideInstallaterForm()
+        public static void HideInstallerForm()
         {
             Logger.Info("HideInstallationForm start");
             if (sInstallerLock != null)
@@ -1169,7 +1167,7 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Info("Showing Upgrade failed message");
                 mInstallFailedTitle.Text = Strings.GetLocalizedString("UPGRADE_FAILED");
 
-                bool isRollBackSuccess = (((Math.Abs(result) & MARK_ROLLBACK_FAILURE) == 0) ? 1 : 0) > 0;
+                bool isRollBackSuccess = (Math.Abs(result) & MARK_ROLLBACK_FAILURE) == 0;
                 Logger.Info("isRollBackSuccess value: {0}", isRollBackSuccess);
                 if (isRollBackSuccess)
                 {
@@ -1204,7 +1202,7 @@ namespace BrilaLix.renviNo.Installer
             if (Common.Oem.Instance.IsSendInstallationStats)
             {
                 string installerType = InstallerUtils.InstallerUtils.GetInstallType(installerProperties);
-                InstallationalStats.SentInstallEventAsync(installerType, InstallStatus.STARTED.ToString(), installerProperties);
+                InstallationalStats.SendInstallEventAsync(installerType, InstallStatus.STARTED.ToString(), installerProperties);
             }
             /* Run Pre install checks first */
             bwInstallProduct.ReportProgress(5, InstallerStages.PRE_INSTALL_CHECKS.ToString());
@@ -1235,7 +1233,7 @@ namespace BrilaLix.renviNo.Installer
             /* Send system info to stats service */
             if (Common.Oem.Instance.IsSendInstallationStats)
             {
-                BrilaLix.renviNo.InstallerUtils.InstallerUtils.PrepareAndSendSystemInfoStats(installerProperties);
+                InstallerUtils.InstallerUtils.PrepareAndSendSystemInfoStats(installerProperties);
             }
             if (installerProperties.IsUpgradeScenario)
             {
@@ -1252,7 +1250,7 @@ namespace BrilaLix.renviNo.Installer
             if (installerProperties.IsRecoverMode)
             {
                 Logger.Info("Start of recoverMode");
-                BrilaLix.renviNo.InstallerUtils.InstallerUtils.UninstallPreviousVersion();
+                InstallerUtils.InstallerUtils.UninstallPreviousVersion();
                 Logger.Info("The result of recovermode uninstallation is {0}", result);
             }
             if (result == 0)
@@ -1298,7 +1296,7 @@ namespace BrilaLix.renviNo.Installer
                 }
                 else
                 {
-                    if (rollBack.RollBackFreshInstall() != true)
+                    if (!rollBack.RollBackFreshInstall())
                     {
                         Logger.Info("rollback fresh failed, marking the result in exit code");
                         result = ((Math.Abs(result) | MARK_ROLLBACK_FAILURE) * (result < 0 ? -1 : 1));

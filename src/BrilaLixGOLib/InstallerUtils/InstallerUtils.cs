@@ -66,7 +66,7 @@ namespace BrilaLix.renviNo.InstallerUtils
 
     public static class InstallationalStats
     {
-        public static void SentInstallEventAsync(string installType, string status, InstallerProperties installerProperties)
+        public static void SendInstallEventAsync(string installType, string status, InstallerProperties installerProperties)
         {
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += delegate { SendInstallEvent(installType, status, installerProperties); };
